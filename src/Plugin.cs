@@ -137,6 +137,10 @@ public class Plugin : BasePlugin
 }
 
 // ---------- Avatar data ----------
+/// <summary>
+/// One submesh of a part: its triangle indices and the material built for it.
+/// </summary>
+sealed class Surface { public int[] Triangles = null!; public Material Material = null!; }
 sealed class Node { public string Name = null!; public int Parent; public int Human; public Vector3 Position, Scale, WorldPosition; public Quaternion Rotation, WorldRotation; }
 sealed class Part
 {

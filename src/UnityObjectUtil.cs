@@ -1,0 +1,10 @@
+namespace LocalSuteraSwap;
+
+static class UnityObjectUtil
+{
+    /// <summary>
+    /// True for null and for a native object that was destroyed; the overloaded comparison in
+    /// Ic.B covers both.
+    /// </summary>
+    internal static bool IsNullOrDestroyed(UnityEngine.Object obj) => !Ic.B(obj);
+}
