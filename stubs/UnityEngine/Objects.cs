@@ -110,7 +110,7 @@ namespace UnityEngine
 
         private void Add(Component component)
         {
-            component.Owner = this;
+            component.Attached = this;
             Components.Add(component);
         }
 
@@ -148,10 +148,10 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        internal GameObject Owner;
-        public GameObject gameObject => Owner;
-        public Transform transform => Owner.transform;
-        public override string name { get => Owner != null ? Owner.name : base.name; set { if (Owner != null) Owner.name = value; else base.name = value; } }
+        internal GameObject Attached;
+        public GameObject gameObject => Attached;
+        public Transform transform => Attached.transform;
+        public override string name { get => Attached != null ? Attached.name : base.name; set { if (Attached != null) Attached.name = value; else base.name = value; } }
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) where T : Component => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : Component => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -160,7 +160,7 @@ namespace UnityEngine
         {
             if (this is Transform) throw new InvalidOperationException("Destroying the transform component is not permitted.");
             if (this is Behaviour behaviour) EngineLoop.Call(behaviour, "OnDestroy");
-            Owner?.Components.Remove(this);
+            Attached?.Components.Remove(this);
         }
     }
 
