@@ -124,6 +124,7 @@ public sealed class Host
             agent.FPItemHolder = holder;
             var arms = new GameObject("FPSArms").AddComponent<FirstPersonArms>();
             arms.transform.SetParent(holder.transform, false);
+            holder.FPSArms = arms;
             arms.transform.localPosition = new Vector3(0f, 0.3f, 0.2f);
             arms.m_modelRoot = Humanoid(arms.transform, "FPSArmsModel", false);
             arms.m_anim = arms.m_modelRoot.GetComponentInChildren<Animator>();
@@ -131,12 +132,8 @@ public sealed class Host
             camera.transform.SetParent(agentObject.transform, false);
             camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             var fps = camera.gameObject.AddComponent<FPSRenderer>();
-            fps.m_rendererData.Add(new FPSRenderer.RendererData
-            {
-                renderer = arms.m_modelRoot.GetComponentInChildren<SkinnedMeshRenderer>(),
-                material = arms.m_modelRoot.GetComponentInChildren<SkinnedMeshRenderer>().sharedMaterial,
-                forwardPass = 1
-            });
+            foreach (var skin in arms.m_modelRoot.GetComponentsInChildren<SkinnedMeshRenderer>())
+                fps.m_rendererData.Add(new FPSRenderer.RendererData { renderer = skin, material = skin.sharedMaterial, forwardPass = 1 });
         }
     }
 
@@ -177,7 +174,7 @@ public sealed class Host
 
     /// <summary>
     /// A model root holding an animated humanoid skeleton and skinned boxes bound to it: Torso and
-    /// Legs for a body (with an eye mesh and a face controller), Arms for the first-person model.
+    /// Legs for a body (with an eye mesh and a face controller), Arms and Hands for the first-person model.
     /// </summary>
     private GameObject Humanoid(Transform parent, string name, bool body)
     {
@@ -194,7 +191,9 @@ public sealed class Host
             t.localPosition = new Vector3(x, y, 0f);
             bones[bone] = t;
         }
-        rig.AddComponent<NativeAnimation>().Bones = bones;
+        var animation = rig.AddComponent<NativeAnimation>();
+        animation.Bones = bones;
+        animation.Walker = body && parent.GetComponent<PlayerAgent>() ? parent : null;
         var material = new Material(Shader.Find("GTFO/Standard")) { name = "PlayerCharacter" };
         if (body)
         {
@@ -212,8 +211,9 @@ public sealed class Host
         }
         else
         {
-            Skin(model, "Arms", material, bones, HumanBodyBones.LeftUpperArm, HumanBodyBones.LeftLowerArm, HumanBodyBones.LeftHand,
-                HumanBodyBones.RightUpperArm, HumanBodyBones.RightLowerArm, HumanBodyBones.RightHand);
+            Skin(model, "Arms", material, bones, HumanBodyBones.LeftUpperArm, HumanBodyBones.LeftLowerArm,
+                HumanBodyBones.RightUpperArm, HumanBodyBones.RightLowerArm);
+            Skin(model, "Hands", material, bones, HumanBodyBones.LeftHand, HumanBodyBones.RightHand);
         }
         return model;
     }
@@ -262,21 +262,22 @@ public sealed class Host
     }
 }
 
-/// <summary>The game's animation: the native bones sway and the model walks to and fro.</summary>
+/// <summary>The game's animation: the native bones sway and a player's agent walks to and fro.</summary>
 public sealed class NativeAnimation : MonoBehaviour
 {
     internal Dictionary<HumanBodyBones, Transform> Bones;
+    internal Transform Walker;
     private float phase;
 
     public void Update()
     {
         phase += Time.deltaTime;
         float swing = MathF.Sin(phase * 3f) * 25f;
-        Bones[HumanBodyBones.LeftUpperArm].localRotation = Quaternion.Euler(swing, 0f, -60f);
-        Bones[HumanBodyBones.RightUpperArm].localRotation = Quaternion.Euler(-swing, 0f, 60f);
+        Bones[HumanBodyBones.LeftUpperArm].localRotation = Quaternion.Euler(swing, 0f, 60f);
+        Bones[HumanBodyBones.RightUpperArm].localRotation = Quaternion.Euler(-swing, 0f, -60f);
         Bones[HumanBodyBones.LeftUpperLeg].localRotation = Quaternion.Euler(-swing, 0f, 0f);
         Bones[HumanBodyBones.RightUpperLeg].localRotation = Quaternion.Euler(swing, 0f, 0f);
         Bones[HumanBodyBones.Spine].localRotation = Quaternion.Euler(0f, swing * 0.3f, 0f);
-        transform.localPosition = new Vector3(0f, 0f, MathF.Sin(phase * 1.5f) * 0.4f);
+        if (Walker) Walker.position = new Vector3(Walker.position.x, 0f, MathF.Sin(phase * 1.5f) * 0.4f);
     }
 }

@@ -722,7 +722,9 @@ namespace LocalSuteraSwap
                 // extremities remain ordered after their parent chains.
                 spring.SetMappedRotation(m.Node, Managed(QMul(QInverse(rootRotation), externalRotation)));
             }
-            float armClearanceDegrees = Outfit == 0 ? Plugin.LobbyArmClearance.Value : 0f;
+            // Only the lobby preview (no owning agent) opens the arms; in a level they follow the
+            // native aim.
+            float armClearanceDegrees = Outfit == 0 && Owner == null ? Plugin.LobbyArmClearance.Value : 0f;
             if (!Arms && armClearanceDegrees > 0f)
             {
                 // Degrees are clamped to 0–60 and halved for the quaternion. 30 degrees gives a

@@ -1,5 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using Example;
+using Object = UnityEngine.Object;
 using UnityEngine;
 using Xunit;
 
@@ -37,6 +41,8 @@ public class JobTests
         var nativeHips = Object.FindObjectsOfType<Transform>().Single(t => Session.PathOf(t) == "PlayerAgent_1/PlayerCharacter/PlayerCharacter_rig/Hips");
         var avatarHips = Session.Roots("SUTERA_ThirdPerson").Select(r => r.Find("Hips")).ToArray();
         Assert.Contains(avatarHips, h => Vector3.Distance(h.position, nativeHips.position) < 1e-4f);
+        Assert.Empty(Session.Roots("SUTERA_FirstPerson"));
+        Assert.DoesNotContain("AVATAR_ARM_CLEARANCE", session.Log);
 
         session.Run("key F7", "frames 2");
         Assert.Empty(Session.Roots("SUTERA_ThirdPerson"));
@@ -45,5 +51,154 @@ public class JobTests
             Assert.EndsWith(r.name + "_Mesh", Session.MeshOf(r).name);
             Assert.False(r.forceRenderingOff);
         });
+    }
+
+    [Fact]
+    public void LobbyBarsShowTheAvatarWithOpenArmsAndLobbyLight()
+    {
+        using var session = new Session();
+        session.Run("lobby", "frames 90");
+        Assert.Equal(2, Session.Roots("SUTERA_ThirdPerson").Length);
+        var torso = session.Native("CM_PlayerLobbyBar_0/LobbyModel/Torso");
+        Assert.Equal("Body_Body(Clone)", Session.MeshOf(torso).name);
+        Assert.Equal("SUTERA_EmptyOriginal", Session.MeshOf(session.Native("CM_PlayerLobbyBar_0/LobbyModel/Legs")).name);
+        Assert.Equal("Torso_Mesh", Session.MeshOf(session.Native("CM_PlayerLobbyBar_1/LobbyModel/Torso")).name);
+        Assert.Contains("AVATAR_ARM_CLEARANCE outfit=0 human=13 degrees=14.0", session.Log);
+        Assert.Equal(0.8f, torso.sharedMaterials[0].color.r, 3);
+        Assert.Equal(0.6f, torso.sharedMaterials[0].GetFloat("_LightMinLimit"), 3);
+    }
+
+    [Fact]
+    public void FirstPersonArmsJoinTheFpsListWhileSwitchedOn()
+    {
+        using var session = new Session("[General]\nReplaceFirstPersonArms = true\n");
+        session.Run("level", "frames 90");
+        var list = Object.FindObjectsOfType<FPSRenderer>().Single().m_rendererData;
+        Renderer arms = session.Native("FPSArmsModel/Arms"), hands = session.Native("FPSArmsModel/Hands");
+        Assert.Single(Session.Roots("SUTERA_FirstPerson"));
+        Assert.Equal("Body_FPS(Clone)", Session.MeshOf(arms).name);
+        Assert.Equal(new[] { arms }, list.Select(d => d.renderer));
+        Assert.Equal("GTFO/Standard", list[0].material.shader.name);
+
+        session.Run("key F9", "frames 2");
+        Assert.Empty(Session.Roots("SUTERA_FirstPerson"));
+        Assert.Equal(new[] { arms, hands }, list.Select(d => d.renderer));
+        Assert.All(list, d => Assert.Equal("PlayerCharacter", d.material.name));
+
+        session.Run("key F9", "frames 1900");
+        Assert.Single(Session.Roots("SUTERA_FirstPerson"));
+        Assert.Contains("AVATAR_FPS_COST", session.Log);
+    }
+
+    private static float Angle(Quaternion q) => 2f * MathF.Acos(Math.Min(1f, Math.Abs(q.w))) * 180f / MathF.PI;
+
+    private static Transform Node(string root, string name) =>
+        Session.Roots(root).OrderBy(r => r.position.x).First().GetComponentsInChildren<Transform>(true).Single(t => t.name == name);
+
+    [Fact]
+    public void SpringsSwingUntilF4StopsThem()
+    {
+        using var session = new Session();
+        session.Run("level", "frames 60");
+        var chains = new[] { "Hair_0", "Skirt_0", "Sode_L", "Ribbon_0" };
+        Assert.All(chains, name => Assert.True(Angle(Node("SUTERA_ThirdPerson", name).localRotation) > 1f, name));
+        session.Run("key F4", "frames 2");
+        Assert.Contains("SUTERA_SECONDARY_MOTION enabled=False", session.Log);
+        Assert.All(chains, name => Assert.True(Angle(Node("SUTERA_ThirdPerson", name).localRotation) < 0.1f, name));
+    }
+
+    [Fact]
+    public void MaterialsFollowTheToonSettingsAndF5F6()
+    {
+        using var session = new Session();
+        session.Run("level", "frames 90");
+        Assert.Contains("SUTERA_LILTOON_LOADED shader=Hidden/lilToonCutout", session.Log);
+        Assert.Contains("MATERIAL_DETAILS_LOADED shader=Hidden/MatcapSheen regions=2", session.Log);
+        Assert.Equal(4, Regex.Matches(session.Log, "SHEEN_ATTACHED").Count);
+        var torso = session.Native("PlayerAgent_1/PlayerCharacter/Torso");
+        var body = torso.sharedMaterials[0];
+        Assert.Equal("Hidden/lilToonCutout", body.shader.name);
+        Assert.Equal(0.3f, body.color.r, 3);
+        Assert.Equal(0.025f, body.GetColor("_EmissionColor").r, 3);
+        SkinnedMeshRenderer Sheen(string region) => torso.transform.Find("SUTERA_Sheen_" + region).GetComponent<SkinnedMeshRenderer>();
+        Assert.True(Sheen("B-QS-WF-PSYL-Sutera-liltoon").enabled && Sheen("Gimmick Gem").enabled);
+
+        session.Run("key F6", "frames 70");
+        Assert.Equal("GTFO/Standard", torso.sharedMaterials[0].shader.name);
+        session.Run("key F5", "frames 2");
+        Assert.False(Sheen("B-QS-WF-PSYL-Sutera-liltoon").enabled);
+        Assert.True(Sheen("Gimmick Gem").enabled);
+    }
+
+    [Fact]
+    public void HotkeysToggleEverythingAndCaptureDiagnostics()
+    {
+        using var session = new Session();
+        var started = DateTime.Now.AddSeconds(-1);
+        session.Run("level", "frames 90", "key F7", "frames 2");
+        Assert.Empty(Session.Roots("SUTERA_ThirdPerson"));
+        session.Run("key F7", "frames 70");
+        Assert.Equal(2, Session.Roots("SUTERA_ThirdPerson").Length);
+
+        session.Run("key F8");
+        var shot = Directory.GetFiles(Host.PluginFolder, "in-game-*.png").Single(f => File.GetLastWriteTime(f) >= started);
+        Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(shot).Take(4));
+        foreach (var line in new[] { "RIG_DIAGNOSTIC", "SUTERA_MOTION_DIAGNOSTIC", "POSE_DIAGNOSTIC bone=Hips" })
+            Assert.Equal(2, Regex.Matches(session.Log, line).Count);
+    }
+
+    [Fact]
+    public void OutfitsShapeTheirBodies()
+    {
+        using (var naidan = new Session("[General]\nReplaceFirstPersonArms = true\n[Outfit]\nSelectedOutfit = 1\n[Outfit.NAIDAN]\nVerticalOffset = 0.1\n"))
+        {
+            naidan.Run("level", "frames 90");
+            var nativeHips = Object.FindObjectsOfType<Transform>().Single(t => Session.PathOf(t) == "PlayerAgent_1/PlayerCharacter/PlayerCharacter_rig/Hips").position;
+            foreach (var root in new[] { "SUTERA_ThirdPerson", "SUTERA_FirstPerson" })
+            {
+                Assert.Equal(nativeHips.y + 0.1f, Node(root, "Hips").position.y, 3);
+                Assert.Equal(0.7f * 0.65f * 1.149f, Session.Roots(root).First().localScale.y, 2);
+            }
+        }
+        using (var naiwa = new Session("[General]\nReplaceFirstPersonArms = true\n[Outfit]\nSelectedOutfit = 2\n"))
+        {
+            naiwa.Run("level", "frames 90");
+            Assert.Contains("AVATAR_WIDE_ARM_OFFSET outfit=2 human=13", naiwa.Log);
+            var body = Session.Roots("SUTERA_ThirdPerson").OrderBy(r => r.position.x).First();
+            Assert.True(body.InverseTransformPoint(Node("SUTERA_ThirdPerson", "LeftLowerArm").position).x < -0.35f);
+            Assert.True(body.InverseTransformPoint(Node("SUTERA_ThirdPerson", "RightLowerArm").position).x > 0.35f);
+            // The native left forearm hangs outward (-x); the mirrored first-person one turns inward.
+            var arms = Session.Roots("SUTERA_FirstPerson").Single();
+            Assert.True(arms.InverseTransformPoint(Node("SUTERA_FirstPerson", "LeftLowerArm").position).x >
+                        arms.InverseTransformPoint(Node("SUTERA_FirstPerson", "LeftUpperArm").position).x);
+        }
+        using (var nai = new Session("[General]\nReplaceFirstPersonArms = true\n[Outfit]\nSelectedOutfit = 3\n[Outfit.nai]\nReplaceFirstPerson = false\nScaleMultiplier = 0.5\n"))
+        {
+            nai.Run("level", "frames 90");
+            Assert.Empty(Session.Roots("SUTERA_FirstPerson"));
+            Assert.Equal(0.5f * 0.65f * 1.149f, Session.Roots("SUTERA_ThirdPerson").First().localScale.y, 2);
+            var chest = Node("SUTERA_ThirdPerson", "Chest").rotation;
+            Assert.All(new[] { "LeftUpperArm", "RightLowerArm", "LeftHand" },
+                name => Assert.True(Angle(Quaternion.Inverse(chest) * Node("SUTERA_ThirdPerson", name).rotation) < 0.5f, name));
+        }
+    }
+
+    [Fact]
+    public void ReloadRequestDropsEverythingOnce()
+    {
+        using var session = new Session();
+        session.Run("level", "frames 90", "reload", "frames 90");
+        Assert.Single(Regex.Matches(session.Log, "Avatar resources reset for live diagnostic reload."));
+        Assert.False(File.Exists(Path.Combine(Host.PluginFolder, "reload.request")));
+        Assert.Equal(2, Regex.Matches(session.Log, "AVATAR_LOADED outfit=0").Count);
+        Assert.Equal(2, Session.Roots("SUTERA_ThirdPerson").Length);
+    }
+
+    [Fact]
+    public void PerformanceIsLoggedEveryTenSeconds()
+    {
+        using var session = new Session();
+        session.Run("level", "frames 601");
+        Assert.Matches(@"AVATAR_PERFORMANCE fps=60\.0 .* rigs=2", session.Log);
     }
 }
