@@ -24,9 +24,13 @@ public sealed class Host
     private readonly SNet_Player[] players;
     private readonly List<GameObject> world = new();
     private readonly List<Renderer> nativeRenderers = new();
+    private readonly ManukaHost manuka;
 
-    /// <summary>Starts the game: the session (the local player is its master) and the plug-in's Load.</summary>
-    public Host(string configFolder, TextWriter output)
+    /// <summary>
+    /// Starts the game: the session (the local player is its master), the other avatar mod when
+    /// asked for, then the plug-in's Load.
+    /// </summary>
+    public Host(string configFolder, TextWriter output, bool withManuka = false)
     {
         this.output = output;
         EngineLoop.Reset();
@@ -36,6 +40,7 @@ public sealed class Host
         PlayerManager.PlayerAgentsInLevel = new();
         CM_PageLoadout.Current = null;
         Paths.ConfigPath = configFolder;
+        if (withManuka) manuka = new ManukaHost();
         new LocalSuteraSwap.Plugin().Load();
     }
 
@@ -57,6 +62,7 @@ public sealed class Host
                     words.Skip(2).Select(b => byte.Parse(b, CultureInfo.InvariantCulture)).ToArray());
                 break;
             case "reload": File.WriteAllText(Path.Combine(PluginFolder, "reload.request"), ""); break;
+            case "manuka" when manuka != null: manuka.Execute(words); break;
             case "state": State(); break;
             case "quit": return false;
             default: output.WriteLine("unknown command: " + words[0]); break;
@@ -83,6 +89,7 @@ public sealed class Host
             output.WriteLine($"native {PathOf(renderer.transform)} mesh={(mesh ? mesh.name : "null")} off={renderer.forceRenderingOff}");
         }
         foreach (var card in Cards()) output.WriteLine("card " + card.ID + " " + card.Text);
+        manuka?.State(output);
     }
 
     public IReadOnlyList<Renderer> NativeRenderers => nativeRenderers.Where(r => r).ToList();

@@ -28,6 +28,8 @@ public class JobTests
         Assert.Contains("Avatar replacement installed", session.Log);
         Assert.Single(Object.FindObjectsOfType<Driver>());
         Assert.True(Driver.Instance);
+        Assert.DoesNotContain("SUTERA_COEXIST", session.Log);
+        Assert.DoesNotContain(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "LocalAvatarSwap");
     }
 
     [Fact]
@@ -200,5 +202,89 @@ public class JobTests
         using var session = new Session();
         session.Run("level", "frames 601");
         Assert.Matches(@"AVATAR_PERFORMANCE fps=60\.0 .* rigs=2", session.Log);
+    }
+
+    [Fact]
+    public void WardrobeCardWritesAnnouncesAndRebuildsTheOutfit()
+    {
+        using var session = new Session();
+        session.Run("lobby", "frames 90");
+        Assert.Equal(new[] { "NAILONG - 小奶龙", "NAIDAN - 奶蛋", "NAIWA - 奶娃", "nai - 奶龙小可爱" }, session.Host.Cards().Select(c => c.Text));
+        session.Run("card 2", "frames 90");
+        Assert.Contains("\nSelectedOutfit = 2\n", File.ReadAllText(session.ConfigPath).Replace("\r", ""));
+        Assert.Contains("NETWORK_SEND SUTERA_OUTFIT [1, 2, 1]", session.Log);
+        Assert.Contains("AVATAR_LOADED outfit=2 file=naiwa.avatar", session.Log);
+        Assert.Equal(2, Regex.Matches(session.Log, "AVATAR_SCALE outfit=2 arms=False").Count);
+    }
+
+    [Fact]
+    public void RemotePlayersWearWhatTheyAnnounce()
+    {
+        using var session = new Session();
+        var torso = "PlayerAgent_2/PlayerCharacter/Torso";
+        session.Run("level", "message 2 1 1", "message 2 0 1 1", "frames 90");
+        Assert.Equal("Torso_Mesh", Session.MeshOf(session.Native(torso)).name);
+        session.Run("message 2 1 1 1", "frames 90");
+        Assert.Equal("Body_Body(Clone)", Session.MeshOf(session.Native(torso)).name);
+        Assert.Contains("AVATAR_LOADED outfit=1 file=naidan.avatar", session.Log);
+        session.Run("message 2 1 1 0", "frames 90");
+        Assert.Equal("Torso_Mesh", Session.MeshOf(session.Native(torso)).name);
+    }
+
+    [Fact]
+    public void BotsFollowTheMasterAndReplaceAllPlayersFalseKeepsLocalOnes()
+    {
+        using (var session = new Session())
+        {
+            session.Run("lobby", "frames 90", "card 1", "frames 90");
+            Assert.All(Session.Roots("SUTERA_ThirdPerson"), r => Assert.Equal(0.7f * 0.65f * 1.149f, r.localScale.y, 2));
+            Assert.Equal("Body_Body(Clone)", Session.MeshOf(session.Native("CM_PlayerLobbyBar_2/LobbyModel/Torso")).name);
+        }
+        using (var session = new Session("[General]\nReplaceAllPlayers = false\n"))
+        {
+            session.Run("level", "message 2 1 0 1", "frames 90");
+            Assert.Equal("Torso_Mesh", Session.MeshOf(session.Native("PlayerAgent_2/PlayerCharacter/Torso")).name);
+            Assert.Equal("Body_Body(Clone)", Session.MeshOf(session.Native("PlayerAgent_1/PlayerCharacter/Torso")).name);
+            Assert.Equal("Body_Body(Clone)", Session.MeshOf(session.Native("PlayerAgent_3/PlayerCharacter/Torso")).name);
+        }
+    }
+
+    /// <summary>
+    /// The other avatar mod stays loaded and patched once it is in a process, so this runs the
+    /// example in a process of its own, as a user starts it.
+    /// </summary>
+    [Fact]
+    public void TheOtherAvatarModAndThisOneTakeTurns()
+    {
+        var folder = Directory.CreateTempSubdirectory("sutera-manuka").FullName;
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", new[] { typeof(Host).Assembly.Location, "--with-manuka" })
+        {
+            WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8
+        };
+        using var process = System.Diagnostics.Process.Start(start);
+        var read = process.StandardOutput.ReadToEndAsync();
+        process.StandardInput.Write(string.Join("\n",
+            "manuka choose true", "lobby", "frames 90", "state", "card 0", "frames 90", "state",
+            "level", "message 2 1 1 1", "frames 90", "state", "manuka message 2 1 0 1", "frames 90", "state",
+            "message 2 1 1 1", "frames 90", "state", "quit") + "\n");
+        process.StandardInput.Close();
+        Assert.True(process.WaitForExit(120_000));
+        // blocks[k] opens with the other mod's line of the k-th state and runs up to the next one,
+        // so it also holds what the commands after that state printed, and the next state's models.
+        var blocks = read.Result.Replace("\r", "").Split("manuka chosen=");
+        Directory.Delete(folder, true);
+
+        Assert.Contains("SUTERA_COEXIST", blocks[0]);
+        Assert.Contains("NETWORK_SEND SUTERA_OUTFIT [1, 0, 0]", blocks[0]);
+        Assert.Contains("CM_PlayerLobbyBar_0/LobbyModel/Torso mesh=Torso_Mesh", blocks[0]);
+        Assert.StartsWith("True previews=2 rigs=1:LobbyModel,3:LobbyModel\n", blocks[1]);
+        Assert.Contains("CM_PlayerLobbyBar_0/LobbyModel/Torso mesh=Body_Body(Clone)", blocks[1]);
+        Assert.StartsWith("False previews=0 rigs=\n", blocks[2]);
+        Assert.Contains("PlayerAgent_2/PlayerCharacter/Torso mesh=Body_Body(Clone)", blocks[2]);
+        Assert.StartsWith("False previews=0 rigs=\n", blocks[3]);
+        Assert.Contains("PlayerAgent_2/PlayerCharacter/Torso mesh=Torso_Mesh", blocks[3]);
+        Assert.StartsWith("False previews=0 rigs=2:PlayerCharacter\n", blocks[4]);
+        Assert.Contains("PlayerAgent_2/PlayerCharacter/Torso mesh=Body_Body(Clone)", blocks[4]);
+        Assert.StartsWith("False previews=0 rigs=\n", blocks[5]);
     }
 }
