@@ -210,7 +210,7 @@ public sealed class Host
                 HumanBodyBones.RightUpperLeg, HumanBodyBones.RightLowerLeg, HumanBodyBones.RightFoot);
             var eyes = new GameObject("Eyes");
             eyes.transform.SetParent(bones[HumanBodyBones.Head], false);
-            eyes.AddComponent<MeshFilter>().sharedMesh = Box("Eyes_Mesh", new Vector3(0f, 0.08f, 0.08f), 0.03f, 0, 1);
+            eyes.AddComponent<MeshFilter>().sharedMesh = Box("Eyes_Mesh", new Vector3(0f, 0.08f, 0.08f), 0.03f);
             var eyeRenderer = eyes.AddComponent<MeshRenderer>();
             eyeRenderer.sharedMaterial = material;
             nativeRenderers.Add(eyeRenderer);
@@ -238,7 +238,7 @@ public sealed class Host
         for (var i = 0; i < boneList.Length; i++)
         {
             var centre = holder.transform.InverseTransformPoint(boneList[i].position);
-            vertices.AddRange(Box(null, centre, 0.05f, 0, 0).vertices);
+            vertices.AddRange(Box(name, centre, 0.05f).vertices);
             weights.AddRange(Enumerable.Repeat(new BoneWeight { boneIndex0 = i, weight0 = 1f }, 8));
         }
         mesh.vertices = vertices.ToArray();
@@ -257,13 +257,12 @@ public sealed class Host
     private static readonly int[] BoxTriangles =
         { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
 
-    private static Mesh Box(string name, Vector3 centre, float half, int submesh, int submeshes)
+    private static Mesh Box(string name, Vector3 centre, float half)
     {
-        var mesh = new Mesh { name = name ?? "" };
+        var mesh = new Mesh { name = name };
         mesh.vertices = Enumerable.Range(0, 8).Select(c => centre + new Vector3(
             (c & 1) == 0 ? -half : half, (c & 2) == 0 ? -half : half, (c & 4) == 0 ? -half : half)).ToArray();
-        mesh.subMeshCount = Math.Max(1, submeshes);
-        mesh.SetTriangles(BoxTriangles, submesh);
+        mesh.SetTriangles(BoxTriangles, 0);
         mesh.RecalculateNormals();
         return mesh;
     }

@@ -74,10 +74,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
         public void Log(LogLevel level, object data) => Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
@@ -102,10 +100,8 @@ namespace BepInEx.Configuration
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description) : base(section, key, description)
         {
-            this.file = file; DefaultValue = defaultValue; value = defaultValue;
+            this.file = file; value = defaultValue;
         }
-
-        public T DefaultValue { get; }
 
         /// <summary>Setting a new value writes the file when the file saves on set.</summary>
         public T Value

@@ -15,8 +15,6 @@ namespace GTFO.API
             events[eventName] = onReceive;
         }
 
-        public static bool IsEventRegistered(string eventName) => events.ContainsKey(eventName);
-
         public static void InvokeFreeSizedEvent(string eventName, byte[] payload)
         {
             if (!events.ContainsKey(eventName)) throw new ArgumentException("Event " + eventName + " is not registered");

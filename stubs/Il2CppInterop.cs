@@ -12,7 +12,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
     {
         /// <summary>Null when the object is not a T, as the interop's checked cast.</summary>
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
-        public T Cast<T>() where T : Il2CppObjectBase => TryCast<T>() ?? throw new InvalidCastException(GetType() + " is not " + typeof(T));
     }
 }
 

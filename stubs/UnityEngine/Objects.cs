@@ -48,8 +48,6 @@ namespace UnityEngine
             Live.Remove(obj);
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -77,7 +75,6 @@ namespace UnityEngine
         private bool active = true;
         internal Scene Scene = Scene.Active;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -85,9 +82,7 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => active = value;
         public Scene scene => Scene;
@@ -174,8 +169,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
@@ -223,7 +216,6 @@ namespace UnityEngine
             rotation = worldRotation;
         }
 
-        public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
         public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
         public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);

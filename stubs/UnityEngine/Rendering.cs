@@ -66,7 +66,6 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => submeshes[submesh].ToArray();
-        public int[] triangles => submeshes.SelectMany(t => t).ToArray();
 
         public void RecalculateBounds()
         {
@@ -185,7 +184,6 @@ namespace UnityEngine
         public void SetTextureOffset(string property, Vector2 value) => offsets[property] = value;
         public Vector2 GetTextureOffset(string property) => offsets.TryGetValue(property, out var v) ? v : new Vector2(0, 0);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
@@ -194,7 +192,6 @@ namespace UnityEngine
         public int renderQueue { get => queue >= 0 ? queue : (int)RenderQueue.Geometry; set => queue = value; }
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public string[] shaderKeywords => keywords.ToArray();
     }
@@ -214,10 +211,8 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
         {
-            this.width = width; this.height = height; this.format = format; this.linear = linear;
+            this.width = width; this.height = height;
         }
-        public TextureFormat format { get; }
-        internal bool linear { get; }
     }
 
     public class Renderer : Component
