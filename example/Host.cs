@@ -58,8 +58,7 @@ public sealed class Host
             case "key": EngineLoop.RunFrame(FrameSeconds, Enum.Parse<KeyCode>(words[1])); break;
             case "card": Cards()[int.Parse(words[1], CultureInfo.InvariantCulture)].Press(); break;
             case "message":
-                NetworkAPI.Deliver("SUTERA_OUTFIT", ulong.Parse(words[1], CultureInfo.InvariantCulture),
-                    words.Skip(2).Select(b => byte.Parse(b, CultureInfo.InvariantCulture)).ToArray());
+                NetworkAPI.Deliver("SUTERA_OUTFIT", ulong.Parse(words[1], CultureInfo.InvariantCulture), Payload(words, 2));
                 break;
             case "reload": File.WriteAllText(Path.Combine(PluginFolder, "reload.request"), ""); break;
             case "manuka" when manuka != null: manuka.Execute(words); break;
@@ -69,6 +68,10 @@ public sealed class Host
         }
         return true;
     }
+
+    /// <summary>The bytes of a message command, from the given word on.</summary>
+    internal static byte[] Payload(string[] words, int first) =>
+        words.Skip(first).Select(b => byte.Parse(b, CultureInfo.InvariantCulture)).ToArray();
 
     /// <summary>Where the loader found the plug-in: its folder holds the avatars and assets.</summary>
     public static string PluginFolder => Path.GetDirectoryName(typeof(LocalSuteraSwap.Plugin).Assembly.Location);

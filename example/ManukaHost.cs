@@ -3,7 +3,6 @@
 // so without it that mod's assembly is never loaded.
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using LocalAvatarSwap;
 
 namespace Example;
@@ -17,8 +16,7 @@ internal sealed class ManukaHost
     {
         if (words[1] == "choose") ManukaOutfit.Choose(bool.Parse(words[2]));
         else if (words[1] == "message")
-            ManukaOutfit.Receive(ulong.Parse(words[2], CultureInfo.InvariantCulture),
-                words.Skip(3).Select(b => byte.Parse(b, CultureInfo.InvariantCulture)).ToArray());
+            ManukaOutfit.Receive(ulong.Parse(words[2], CultureInfo.InvariantCulture), Host.Payload(words, 3));
     }
 
     internal void State(TextWriter output) => output.WriteLine(Driver.Instance ? Driver.Instance.Describe() : "manuka not running");
