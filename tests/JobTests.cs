@@ -254,7 +254,7 @@ public class JobTests
     /// example in a process of its own, as a user starts it.
     /// </summary>
     [Fact]
-    public void TheOtherAvatarModAndThisOneTakeTurns()
+    public async System.Threading.Tasks.Task TheOtherAvatarModAndThisOneTakeTurns()
     {
         var folder = Directory.CreateTempSubdirectory("sutera-manuka").FullName;
         var start = new System.Diagnostics.ProcessStartInfo("dotnet", new[] { typeof(Host).Assembly.Location, "--with-manuka" })
@@ -271,7 +271,7 @@ public class JobTests
         Assert.True(process.WaitForExit(120_000));
         // blocks[k] opens with the other mod's line of the k-th state and runs up to the next one,
         // so it also holds what the commands after that state printed, and the next state's models.
-        var blocks = read.Result.Replace("\r", "").Split("manuka chosen=");
+        var blocks = (await read).Replace("\r", "").Split("manuka chosen=");
         Directory.Delete(folder, true);
 
         Assert.Contains("SUTERA_COEXIST", blocks[0]);
