@@ -619,7 +619,7 @@ namespace LocalSuteraSwap
                 foreach (Renderer r in visuals.Take(3))
                     Plugin.Logger.LogDebug("NEW_RENDERER name=" + r.name + " active=" + r.gameObject.activeInHierarchy + " layer=" + r.gameObject.layer + " bounds=" + r.bounds + " mat=" + r.sharedMaterial.shader.name);
                 Plugin.Logger.LogDebug("ATTACH_COST ms=" + sw.ElapsedMilliseconds + " source_nodes=" + nodes.Count(n => n != null)
-                    + " weighted_bones=" + host.bones.Length + " root=" + PathOf(RenderRoot.transform));
+                    + " weighted_bones=" + host.bones.Length + " root=" + PathOf(RenderRoot != null ? RenderRoot.transform : animator.transform));
                 Plugin.Logger.LogDebug("POSE_CACHE mappings=" + mappings.Count + " unique_targets=" + targetPoses.Count);
             }
             catch { Dispose(); throw; }
@@ -662,7 +662,7 @@ namespace LocalSuteraSwap
             float backwardOffset = Plugin.BackwardOffset.Value;
             Vector3 rootPositionOffset = backwardOffset == 0f
                 ? Vec(0f, 0f, 0f)
-                : QRotate(rootRotation, Vec(0f, 0f, -backwardOffset));
+                : QRotate(rootRotation, Vec(0f, 0f, backwardOffset));
             float outfitVerticalOffset = Plugin.OutfitVerticalOffset(Outfit);
             Vector3 rootPosition;
             if (mainMappings.TryGetValue(0, out root) && root.Pose.Alive)

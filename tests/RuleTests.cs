@@ -22,6 +22,9 @@ public class RuleTests
     {
         using var session = new Session();
         var folder = session.ConfigFolder;
+        // The plug-in folder's bundles, regions and images, so a refused file has loaded them first.
+        foreach (var file in Directory.GetFiles(Example.Host.PluginFolder).Where(f => new[] { ".bundle", ".bin", ".png" }.Contains(Path.GetExtension(f))))
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
         var data = AvatarData.Load(Write(folder, w => w.Write(AvatarWriter.Placeholder("test"))));
         Assert.Equal(AvatarWriter.Skeleton.Length, data.Nodes.Length);
         Assert.True(data.ArmNodes[23] && !data.FPSNodes[19] && data.FPSNodes[23]);
@@ -33,8 +36,11 @@ public class RuleTests
             ("Invalid array length", w => { AvatarWriter.Header(w, "test"); w.Write(-1); }),
             ("Unexpected avatar bytes", w => { w.Write(AvatarWriter.Placeholder("test")); w.Write((byte)0); }),
         };
+        var alive = UnityEngine.Object.FindObjectsOfType<UnityEngine.Object>().Length;
         foreach (var (message, write) in refusals)
             Assert.Equal(message, Assert.Throws<InvalidDataException>(() => AvatarData.Load(Write(folder, write))).Message);
+        // A refused file leaves no material, texture or bundle behind.
+        Assert.Equal(alive, UnityEngine.Object.FindObjectsOfType<UnityEngine.Object>().Length);
         // Two humanoid nodes whose names reduce to the same base name cannot be told apart.
         var twins = new[] { new AvatarWriter.NodeSpec("LeftArm", -1, Vector3.zero, 13), new AvatarWriter.NodeSpec("Left Arm", 0, Vector3.zero, 14) };
         Assert.Throws<ArgumentException>(() => AvatarData.Load(Write(folder, w => { AvatarWriter.Header(w, "test"); AvatarWriter.Nodes(w, twins); w.Write(0); })));
