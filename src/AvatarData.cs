@@ -91,8 +91,8 @@ internal sealed class AvatarData
             var atlasPath = Path.Combine(Path.GetDirectoryName(path), "surface-atlas.png");
             if (File.Exists(atlasPath))
             {
-                // Linear (non-sRGB) with mipmaps. A failure here is not caught and aborts the whole
-                // load, unlike the toon and sheen paths.
+                // Linear (non-sRGB) with mipmaps. A failure here aborts the whole load, unlike the
+                // toon and sheen paths.
                 var atlas = new Texture2D(2,2,TextureFormat.RGBA32,true,true);
                 // Registered under its file name, before decoding, so Dispose and
                 // SharedResourcesAlive cover it.
