@@ -25,17 +25,17 @@ namespace LocalSuteraSwap;
 /// Wrappers that rely on the implicit conversions between managed arrays or delegates and their
 /// Il2Cpp counterparts.
 /// </summary>
-static class Ic
+static class Interop
 {
     /// <summary>
     /// Uses UnityEngine.Object's overloaded inequality, so a destroyed native object also reads as
     /// absent.
     /// </summary>
-    public static bool B(UnityEngine.Object o) => o != null;
-    public static Il2CppStructArray<T> A<T>(T[] src) where T : unmanaged => src;
-    public static Il2CppReferenceArray<T> R<T>(T[] src) where T : Il2CppObjectBase => src;
-    public static global::Il2CppSystem.Action<T> D<T>(Action<T> src) => src;
-    public static T[] A2<T>(Il2CppArrayBase<T> src) => src;
+    public static bool Exists(UnityEngine.Object o) => o != null;
+    public static Il2CppStructArray<T> ToStructArray<T>(T[] src) where T : unmanaged => src;
+    public static Il2CppReferenceArray<T> ToReferenceArray<T>(T[] src) where T : Il2CppObjectBase => src;
+    public static global::Il2CppSystem.Action<T> ToAction<T>(Action<T> src) => src;
+    public static T[] ToManagedArray<T>(Il2CppArrayBase<T> src) => src;
 }
 
 [BepInPlugin("local.gtfo.nailong.avatar", "NAILONG Avatar Replacement", "1.4.1.0")]
@@ -155,7 +155,7 @@ sealed class Part
     /// </summary>
     public Mesh? Build(bool arms, bool[] armNodes)
     {
-        if (arms && Ic.B(ArmsMesh)) return ArmsMesh; if (!arms && Ic.B(BodyMesh)) return BodyMesh;
+        if (arms && Interop.Exists(ArmsMesh)) return ArmsMesh; if (!arms && Interop.Exists(BodyMesh)) return BodyMesh;
         if (arms && !Skinned) return null; // un-skinned accessories keep their original binding instead of moving at world-local zero
         var triangles = Surfaces.Select(s => arms ? FilterArms(s.Triangles, armNodes) : s.Triangles).ToArray();
         if (triangles.All(t => t.Length == 0)) return null;
@@ -183,19 +183,19 @@ sealed class Part
         }
         // 16-bit indices address at most 65536 vertices, so larger meshes need UInt32.
         var mesh = new Mesh { name = Name + (arms ? "_FPS" : "_Body"), hideFlags = HideFlags.HideAndDontSave, indexFormat = vertices.Length > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16 };
-        mesh.vertices = Ic.A(vertices.Select(i => Vertices[i]).ToArray());
+        mesh.vertices = Interop.ToStructArray(vertices.Select(i => Vertices[i]).ToArray());
         // An optional channel is copied only when its length matches the vertex count. Missing
         // normals are recomputed below.
-        if (Normals.Length == Vertices.Length) mesh.normals = Ic.A(vertices.Select(i => Normals[i]).ToArray());
-        if (UV.Length == Vertices.Length) mesh.uv = Ic.A(vertices.Select(i => UV[i]).ToArray());
-        if (Tangents.Length == Vertices.Length) mesh.tangents = Ic.A(vertices.Select(i => Tangents[i]).ToArray());
-        if (Colors.Length == Vertices.Length) mesh.colors = Ic.A(vertices.Select(i => Colors[i]).ToArray());
-        if (Skinned) { mesh.boneWeights = Ic.A(weights); mesh.bindposes = Ic.A(bones.Select(i => Bindposes[i]).ToArray()); }
+        if (Normals.Length == Vertices.Length) mesh.normals = Interop.ToStructArray(vertices.Select(i => Normals[i]).ToArray());
+        if (UV.Length == Vertices.Length) mesh.uv = Interop.ToStructArray(vertices.Select(i => UV[i]).ToArray());
+        if (Tangents.Length == Vertices.Length) mesh.tangents = Interop.ToStructArray(vertices.Select(i => Tangents[i]).ToArray());
+        if (Colors.Length == Vertices.Length) mesh.colors = Interop.ToStructArray(vertices.Select(i => Colors[i]).ToArray());
+        if (Skinned) { mesh.boneWeights = Interop.ToStructArray(weights); mesh.bindposes = Interop.ToStructArray(bones.Select(i => Bindposes[i]).ToArray()); }
         // The submesh count stays equal to the surface count even when some arm submeshes are
         // empty, so material slots keep their positions.
         mesh.subMeshCount = Surfaces.Length;
         // false skips bounds recalculation, because the stored Bounds are assigned right after.
-        for (int s = 0; s < triangles.Length; s++) mesh.SetTriangles(Ic.A(arms ? triangles[s].Select(v => remap[v]).ToArray() : triangles[s]), s, false);
+        for (int s = 0; s < triangles.Length; s++) mesh.SetTriangles(Interop.ToStructArray(arms ? triangles[s].Select(v => remap[v]).ToArray() : triangles[s]), s, false);
         mesh.bounds = Bounds;
         if (Normals.Length != Vertices.Length) mesh.RecalculateNormals();
         if (arms) ArmsMesh = mesh; else BodyMesh = mesh;

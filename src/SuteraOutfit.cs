@@ -125,7 +125,7 @@ internal static class SuteraOutfit
     private static void MakeCards()
     {
         var page = CM_PageLoadout.Current;
-        if (!page || !page.gameObject.activeInHierarchy || (cards.Count > 0 && cards.TrueForAll(Ic.B)))
+        if (!page || !page.gameObject.activeInHierarchy || (cards.Count > 0 && cards.TrueForAll(Interop.Exists)))
         {
             return;
         }
@@ -143,7 +143,7 @@ internal static class SuteraOutfit
             card.transform.SetParent(page.transform, false);
             card.ID = index;
             card.SetText(Plugin.OutfitLabels[index] + " - " + Plugin.OutfitDescriptions[index]);
-            card.OnBtnPressCallback = Ic.D<int>(Choose);
+            card.OnBtnPressCallback = Interop.ToAction<int>(Choose);
             cards.Add(card);
         }
     }

@@ -4,7 +4,7 @@ static class UnityObjectUtil
 {
     /// <summary>
     /// True for null and for a native object that was destroyed; the overloaded comparison in
-    /// Ic.B covers both.
+    /// Interop.Exists covers both.
     /// </summary>
-    internal static bool IsNullOrDestroyed(UnityEngine.Object obj) => !Ic.B(obj);
+    internal static bool IsNullOrDestroyed(UnityEngine.Object obj) => !Interop.Exists(obj);
 }
