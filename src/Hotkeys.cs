@@ -22,8 +22,8 @@ static class Hotkeys
             bool state = false;
             if (focused && unityAvailable)
             {
-                // 285 is F4's KeyCode, so i=0..5 covers F4..F9.
-                try { state = Input.GetKey((KeyCode)(285 + i)); }
+                // i=0..5 covers F4..F9.
+                try { state = Input.GetKey(KeyCode.F4 + i); }
                 catch (Exception ex) { unityAvailable = false; Plugin.Logger.LogWarning($"Unity hotkeys unavailable; using Windows: {ex.Message}"); }
             }
             if (focused && nativeAvailable)
@@ -41,7 +41,7 @@ static class Hotkeys
     /// <summary>
     /// Only F4..F9 are valid. Any other key indexes out of range.
     /// </summary>
-    internal static bool Pressed(KeyCode key) => pressed[(int)key - 285];
+    internal static bool Pressed(KeyCode key) => pressed[key - KeyCode.F4];
     [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint window, out uint id);
 }
