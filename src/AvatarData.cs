@@ -79,8 +79,8 @@ internal sealed class AvatarData
                 d.toonLoaded = true;
                 // HideAndDontSave includes DontUnloadUnusedAsset, so scene changes and
                 // UnloadUnusedAssets leave these objects alive.
-                var toonShader = d.ToonShader; toonShader.hideFlags |= HideFlags.HideAndDontSave;
-                var toonAsset = d.toonBundle; toonAsset.hideFlags |= HideFlags.HideAndDontSave;
+                d.ToonShader.hideFlags |= HideFlags.HideAndDontSave;
+                d.toonBundle.hideFlags |= HideFlags.HideAndDontSave;
                 Plugin.Logger.LogInfo("SUTERA_LILTOON_LOADED shader=" + d.ToonShader.name);
             }
             catch (Exception ex) { d.ToonShader = null; Plugin.Logger.LogWarning("SUTERA_LILTOON_FALLBACK " + ex.Message); }
@@ -160,19 +160,19 @@ internal sealed class AvatarData
                 d.FPSNodes = new bool[d.Nodes.Length];
                 for (var i=0;i<d.Nodes.Length;i++)
                 {
-                    // A node counts as arm if it or any ancestor has human index 13 or 14.
+                    // A node counts as arm if it or any ancestor is an upper arm.
                     for (var p=i;p>=0;p=d.Nodes[p].Parent)
-                        if (d.Nodes[p].Human is 13 or 14) {d.ArmNodes[i]=true;break;}
+                        if (d.Nodes[p].Human is (int)HumanBodyBones.LeftUpperArm or (int)HumanBodyBones.RightUpperArm) {d.ArmNodes[i]=true;break;}
                 }
                 for (var i = 0; i < d.Nodes.Length; i++)
                 {
                     bool fps = false, external = false;
-                    // Walks toward the root. Human index 9 or 10 anywhere on the path excludes the
+                    // Walks toward the root. The neck or head anywhere on the path excludes the
                     // node. Otherwise any humanoid ancestor includes it.
                     for (var p = i; p >= 0; p = d.Nodes[p].Parent)
                     {
                         var human = d.Nodes[p].Human;
-                        if (human is 10 or 9) { external = true; break; }
+                        if (human is (int)HumanBodyBones.Head or (int)HumanBodyBones.Neck) { external = true; break; }
                         if (human >= 0) fps = true;
                     }
                     d.FPSNodes[i] = fps && !external;
@@ -187,8 +187,8 @@ internal sealed class AvatarData
                     if(!string.IsNullOrEmpty(tex)) { if(!d.textures.TryGetValue(tex,out var texture)) { texture=new Texture2D(2,2,TextureFormat.RGBA32,true); d.textures[tex]=texture; if(!ImageConversion.LoadImage(texture,File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(path),tex)),false)) throw new InvalidDataException("Texture failed: "+tex); } s.Material.mainTexture=texture; }
                     s.Material.mainTextureScale=scale; s.Material.mainTextureOffset=offset; s.Material.SetInt("_Cull",cull);
                     // Mode 1 sets up Standard cutout: One/Zero blending, depth writes and alpha test
-                    // at queue 2450. Other modes keep the opaque defaults.
-                    if(mode==1){s.Material.SetFloat("_Mode",1);s.Material.SetFloat("_Cutoff",cutoff);s.Material.SetInt("_SrcBlend",1);s.Material.SetInt("_DstBlend",0);s.Material.SetInt("_ZWrite",1);s.Material.EnableKeyword("_ALPHATEST_ON");s.Material.SetOverrideTag("RenderType","TransparentCutout");s.Material.renderQueue=2450;}
+                    // at the AlphaTest queue. Other modes keep the opaque defaults.
+                    if(mode==1){s.Material.SetFloat("_Mode",1);s.Material.SetFloat("_Cutoff",cutoff);s.Material.SetInt("_SrcBlend",(int)UnityEngine.Rendering.BlendMode.One);s.Material.SetInt("_DstBlend",(int)UnityEngine.Rendering.BlendMode.Zero);s.Material.SetInt("_ZWrite",1);s.Material.EnableKeyword("_ALPHATEST_ON");s.Material.SetOverrideTag("RenderType","TransparentCutout");s.Material.renderQueue=(int)UnityEngine.Rendering.RenderQueue.AlphaTest;}
                     return s; }) });
                 // The file must be consumed exactly, and trailing bytes are rejected.
                 if (r.BaseStream.Position != r.BaseStream.Length) throw new InvalidDataException("Unexpected avatar bytes");
@@ -197,8 +197,8 @@ internal sealed class AvatarData
         catch { d.Dispose(); throw; }
         foreach (var material in d.materials) material.hideFlags |= HideFlags.HideAndDontSave;
         foreach (var texture in d.textures.Values) texture.hideFlags |= HideFlags.HideAndDontSave;
-        if (!UnityObjectUtil.IsNullOrDestroyed(d.SheenShader)) { var sheen=d.SheenShader; sheen.hideFlags |= HideFlags.HideAndDontSave; }
-        if (!UnityObjectUtil.IsNullOrDestroyed(d.materialBundle)) { var materialAsset=d.materialBundle; materialAsset.hideFlags |= HideFlags.HideAndDontSave; }
+        if (!UnityObjectUtil.IsNullOrDestroyed(d.SheenShader)) d.SheenShader.hideFlags |= HideFlags.HideAndDontSave;
+        if (!UnityObjectUtil.IsNullOrDestroyed(d.materialBundle)) d.materialBundle.hideFlags |= HideFlags.HideAndDontSave;
         return d;
     }
 
