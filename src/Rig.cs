@@ -113,13 +113,15 @@ namespace LocalSuteraSwap
         readonly Dictionary<int, Mapping> mainMappings = new Dictionary<int, Mapping>();
         /// <summary>
         /// Keys and values are HumanBodyBones numbers. Each bone maps to the child that aims it,
-        /// e.g. 13 LeftUpperArm to 15 LeftLowerArm, or 7 Spine to 8 Chest.
+        /// e.g. LeftUpperArm to LeftLowerArm, or Spine to Chest.
         /// </summary>
         static readonly Dictionary<int, int> Segments = new Dictionary<int, int>
         {
-            { 13, 15 }, { 14, 16 }, { 15, 17 }, { 16, 18 },
-            { 1, 3 }, { 2, 4 }, { 3, 5 }, { 4, 6 },
-            { 7, 8 }, { 8, 9 }, { 9, 10 }
+            { (int)HumanBodyBones.LeftUpperArm, (int)HumanBodyBones.LeftLowerArm }, { (int)HumanBodyBones.RightUpperArm, (int)HumanBodyBones.RightLowerArm },
+            { (int)HumanBodyBones.LeftLowerArm, (int)HumanBodyBones.LeftHand }, { (int)HumanBodyBones.RightLowerArm, (int)HumanBodyBones.RightHand },
+            { (int)HumanBodyBones.LeftUpperLeg, (int)HumanBodyBones.LeftLowerLeg }, { (int)HumanBodyBones.RightUpperLeg, (int)HumanBodyBones.RightLowerLeg },
+            { (int)HumanBodyBones.LeftLowerLeg, (int)HumanBodyBones.LeftFoot }, { (int)HumanBodyBones.RightLowerLeg, (int)HumanBodyBones.RightFoot },
+            { (int)HumanBodyBones.Spine, (int)HumanBodyBones.Chest }, { (int)HumanBodyBones.Chest, (int)HumanBodyBones.Neck }, { (int)HumanBodyBones.Neck, (int)HumanBodyBones.Head }
         };
 
         // Resolve native limb length in Unity's scaled hierarchy.
@@ -390,7 +392,7 @@ namespace LocalSuteraSwap
                     if (mainMappings.TryGetValue((int)bodyAlignment[i], out bodyReference) && bindOrigins.TryGetValue(bodyReference.Target.GetInstanceID(), out bodyBind))
                         Plugin.Logger.LogDebug("BIND_SIDE bone=" + bodyAlignment[i] + " source_rest=" + data.Nodes[bodyReference.Node].WorldPosition + " native_rest=" + bodyBind + " target_name=" + bodyReference.Target.name);
                 Mapping rootReference;
-                if (mainMappings.TryGetValue(0, out rootReference)) mappedRootNode = rootReference.Node;
+                if (mainMappings.TryGetValue((int)HumanBodyBones.Hips, out rootReference)) mappedRootNode = rootReference.Node;
                 // Counted before pruning. First person needs at least 4 mappings on arm nodes,
                 // third person 10 overall. Throwing here sends the constructor through Dispose.
                 int needed = arms ? 4 : 10;
@@ -461,7 +463,7 @@ namespace LocalSuteraSwap
                     mapping.Pose = Pose(mapping.Target);
                     // Positions are read only where used: the hips and both ends of every segment
                     // that aims at a child.
-                    if (mapping.Human == 0) mapping.Pose.NeedsPosition = true;
+                    if (mapping.Human == (int)HumanBodyBones.Hips) mapping.Pose.NeedsPosition = true;
                     if (mapping.ChildTarget != null)
                     {
                         mapping.ChildPose = Pose(mapping.ChildTarget); mapping.ChildPose.NeedsPosition = true;
@@ -665,7 +667,7 @@ namespace LocalSuteraSwap
                 : QRotate(rootRotation, Vec(0f, 0f, backwardOffset));
             float outfitVerticalOffset = Plugin.OutfitVerticalOffset(Outfit);
             Vector3 rootPosition;
-            if (mainMappings.TryGetValue(0, out root) && root.Pose.Alive)
+            if (mainMappings.TryGetValue((int)HumanBodyBones.Hips, out root) && root.Pose.Alive)
             {
                 Vector3 rootOffset = data.Nodes[root.Node].WorldPosition;
                 Vector3 scaledRootOffset = QRotate(rootRotation, Vec(rootOffset.x * avatarScale.x, rootOffset.y * avatarScale.y, rootOffset.z * avatarScale.z));
@@ -730,28 +732,27 @@ namespace LocalSuteraSwap
                 // Degrees are clamped to 0–60 and halved for the quaternion. 30 degrees gives a
                 // half angle of 0.2618 rad, sine 0.2588 and cosine 0.9659: a 30-degree turn about
                 // the chest normal in either direction.
-                float cosineInput = Mathf.Clamp(armClearanceDegrees, 0f, 60f);
-                float half = cosineInput * Mathf.PI / 360f;
+                float clampedDegrees = Mathf.Clamp(armClearanceDegrees, 0f, 60f);
+                float half = clampedDegrees * Mathf.PI / 360f;
                 float sine = Mathf.Sin(half), cosTheta = Mathf.Cos(half);
                 Vector3 chestNormal = QRotate(rootRotation, Vec(0f, 0f, 1f));
                 Vector3 lateral = QRotate(rootRotation, Vec(1f, 0f, 0f));
-                Vector3 chestCenter = Vec(0f, 0f, 0f);
-                Mapping chest = null;
-                // Human 0 is the hips. Without a live hips pose the centre stays at the world
-                // origin.
-                if (mainMappings.TryGetValue(0, out chest) && chest.Pose.Alive) chestCenter = chest.Pose.Position;
+                Vector3 hipsCenter = Vec(0f, 0f, 0f);
+                Mapping hips = null;
+                // Without a live hips pose the centre stays at the world origin.
+                if (mainMappings.TryGetValue((int)HumanBodyBones.Hips, out hips) && hips.Pose.Alive) hipsCenter = hips.Pose.Position;
                 Quaternion inwardPositive = Q(chestNormal.x * sine, chestNormal.y * sine, chestNormal.z * sine, cosTheta);
                 Quaternion inwardNegative = Q(-chestNormal.x * sine, -chestNormal.y * sine, -chestNormal.z * sine, cosTheta);
-                for (int human = 13; human <= 14; human++)
+                for (int human = (int)HumanBodyBones.LeftUpperArm; human <= (int)HumanBodyBones.RightUpperArm; human++)
                 {
                     Mapping arm = null;
                     if (!mainMappings.TryGetValue(human, out arm) || !arm.Pose.Alive) continue;
-                    Vector3 armFromChest = Difference(arm.Pose.Position, chestCenter);
+                    Vector3 armFromHips = Difference(arm.Pose.Position, hipsCenter);
                     // +1 for an arm on the root's +x side, -1 otherwise.
-                    float sign = armFromChest.x * lateral.x + armFromChest.y * lateral.y + armFromChest.z * lateral.z >= 0f ? 1f : -1f;
-                    Vector3 springChild = armFromChest;
-                    if (arm.ChildPose != null && arm.ChildPose.Alive) springChild = Difference(arm.ChildPose.Position, arm.Pose.Position);
-                    Vector3 inwardChild = QRotate(inwardPositive, springChild), outwardChild = QRotate(inwardNegative, springChild);
+                    float sign = armFromHips.x * lateral.x + armFromHips.y * lateral.y + armFromHips.z * lateral.z >= 0f ? 1f : -1f;
+                    Vector3 armSegment = armFromHips;
+                    if (arm.ChildPose != null && arm.ChildPose.Alive) armSegment = Difference(arm.ChildPose.Position, arm.Pose.Position);
+                    Vector3 inwardChild = QRotate(inwardPositive, armSegment), outwardChild = QRotate(inwardNegative, armSegment);
                     // Explicitly select the inward turn rather than using a hard-coded angle sign.
                     float inwardAlignment = (inwardChild.x * lateral.x + inwardChild.y * lateral.y + inwardChild.z * lateral.z) * sign;
                     float outwardAlignment = (outwardChild.x * lateral.x + outwardChild.y * lateral.y + outwardChild.z * lateral.z) * sign;
@@ -762,7 +763,7 @@ namespace LocalSuteraSwap
                     // core so the spring sees the adjusted arm.
                     nodes[arm.Node].rotation = QMul(clearance, nodes[arm.Node].rotation);
                     spring.SetMappedRotation(arm.Node, Managed(QMul(QInverse(rootRotation), nodes[arm.Node].rotation)));
-                    if (!loggedArmClearance) Plugin.Logger.LogInfo("AVATAR_ARM_CLEARANCE outfit=" + Outfit + " human=" + human + " degrees=" + cosineInput.ToString("F1") + " signedDegrees=" + (clearance.x * inwardPositive.x + clearance.y * inwardPositive.y + clearance.z * inwardPositive.z >= 0f ? cosineInput : -cosineInput).ToString("F1"));
+                    if (!loggedArmClearance) Plugin.Logger.LogInfo("AVATAR_ARM_CLEARANCE outfit=" + Outfit + " human=" + human + " degrees=" + clampedDegrees.ToString("F1") + " signedDegrees=" + (clearance.x * inwardPositive.x + clearance.y * inwardPositive.y + clearance.z * inwardPositive.z >= 0f ? clampedDegrees : -clampedDegrees).ToString("F1"));
                 }
                 // The flag is shared with the wide-arm block, so whichever block runs first is the
                 // only one logged.
@@ -771,25 +772,25 @@ namespace LocalSuteraSwap
             float wideArmLateralOffset = Outfit == 2 ? Plugin.WideArmLateralOffset.Value : 0f;
             if (!Arms && Mathf.Abs(wideArmLateralOffset) > 0.001f)
             {
-                Vector3 shoulderCenter = Vec(0f, 0f, 0f);
-                Mapping chest = null;
-                if (mainMappings.TryGetValue(0, out chest) && chest.Pose.Alive) shoulderCenter = chest.Pose.Position;
-                for (int human = 13; human <= 14; human++)
+                Vector3 hipsCenter = Vec(0f, 0f, 0f);
+                Mapping hips = null;
+                if (mainMappings.TryGetValue((int)HumanBodyBones.Hips, out hips) && hips.Pose.Alive) hipsCenter = hips.Pose.Position;
+                for (int human = (int)HumanBodyBones.LeftUpperArm; human <= (int)HumanBodyBones.RightUpperArm; human++)
                 {
                     Mapping arm = null;
                     if (!mainMappings.TryGetValue(human, out arm) || !arm.Pose.Alive) continue;
                     // The side comes from the arm's bind x relative to the hips node, not from the
                     // live pose.
-                    float side = data.Nodes[arm.Node].WorldPosition.x - (chest != null ? data.Nodes[chest.Node].WorldPosition.x : 0f);
-                    Vector3 childDirection = Difference(arm.Pose.Position, shoulderCenter);
+                    float side = data.Nodes[arm.Node].WorldPosition.x - (hips != null ? data.Nodes[hips.Node].WorldPosition.x : 0f);
+                    Vector3 armFromHips = Difference(arm.Pose.Position, hipsCenter);
                     float sign = side >= 0f ? 1f : -1f;
-                    Vector3 bindDirection = childDirection;
-                    if (arm.ChildPose != null && arm.ChildPose.Alive) bindDirection = Difference(arm.ChildPose.Position, arm.Pose.Position);
-                    float bindLength = Mathf.Sqrt(bindDirection.x * bindDirection.x + bindDirection.y * bindDirection.y + bindDirection.z * bindDirection.z);
-                    if (bindLength < 0.001f) continue;
+                    Vector3 armSegment = armFromHips;
+                    if (arm.ChildPose != null && arm.ChildPose.Alive) armSegment = Difference(arm.ChildPose.Position, arm.Pose.Position);
+                    float segmentLength = Mathf.Sqrt(armSegment.x * armSegment.x + armSegment.y * armSegment.y + armSegment.z * armSegment.z);
+                    if (segmentLength < 0.001f) continue;
                     // 1 when the arm segment points straight down, 0 when level or raised.
                     // Example: an offset of 0.05 at half down gives 0.025.
-                    float downness = Mathf.Clamp01((-bindDirection.y) / bindLength);
+                    float downness = Mathf.Clamp01((-armSegment.y) / segmentLength);
                     float offsetAmount = wideArmLateralOffset * downness;
                     if (Mathf.Abs(offsetAmount) < 0.001f) continue;
                     Transform localArm = nodes[arm.Node], localParent = localArm.parent;
@@ -856,7 +857,7 @@ namespace LocalSuteraSwap
         {
             // For each side, the upper arm, lower arm and hand are human numbers h, h+2 and h+4
             // (13, 15, 17 left; 14, 16, 18 right). A side missing any of them is left alone.
-            for (int human = 13; human <= 14; human++)
+            for (int human = (int)HumanBodyBones.LeftUpperArm; human <= (int)HumanBodyBones.RightUpperArm; human++)
             {
                 Mapping worldArm, worldForearm, worldHand;
                 if (!mainMappings.TryGetValue(human, out worldArm)
@@ -896,13 +897,13 @@ namespace LocalSuteraSwap
         void RelaxNaiArms()
         {
             Mapping chest;
-            // Human 8 is the chest; without it nothing changes.
-            if (!mainMappings.TryGetValue(8, out chest)) return;
+            // Without the chest nothing changes.
+            if (!mainMappings.TryGetValue((int)HumanBodyBones.Chest, out chest)) return;
             System.Numerics.Quaternion sourceChest = Managed(nodes[chest.Node].rotation);
             System.Numerics.Quaternion sourceWorld = Managed(data.Nodes[chest.Node].WorldRotation);
-            // 11 through 18 cover both shoulders, upper arms, lower arms and hands. Each is
-            // recomputed from the chest's live rotation and its own bind rotation.
-            for (int human = 11; human <= 18; human++)
+            // LeftShoulder through RightHand cover both shoulders, upper arms, lower arms and
+            // hands. Each is recomputed from the chest's live rotation and its own bind rotation.
+            for (int human = (int)HumanBodyBones.LeftShoulder; human <= (int)HumanBodyBones.RightHand; human++)
             {
                 Mapping mapping;
                 if (!mainMappings.TryGetValue(human, out mapping)) continue;
