@@ -371,7 +371,7 @@ namespace LocalSuteraSwap
                     if (target == null) target = FindBone(externalTransforms, (HumanBodyBones)node.Human, node.Name);
                     // First-person body nodes of this outfit follow the local player's body Animator.
                     if (arms && Outfit == 1 && Owner != null && Owner.AnimatorBody != null && Owner.AnimatorBody.isHuman && !data.ArmNodes[index])
-                    { var legacy = Owner.AnimatorBody.GetBoneTransform((HumanBodyBones)node.Human); if (legacy != null) target = legacy; }
+                    { var bodyBone = Owner.AnimatorBody.GetBoneTransform((HumanBodyBones)node.Human); if (bodyBone != null) target = bodyBone; }
                     if (target == null) continue;
                     Quaternion binding;
                     // Bones no native skin binds use the prefab rest rotation relative to its
@@ -427,20 +427,20 @@ namespace LocalSuteraSwap
                 foreach (var m in mappings)
                     if (!mainMappings.ContainsKey(m.Human) || !data.Nodes[m.Node].Name.Contains("("))
                         mainMappings[m.Human] = m;
-                Mapping displayedMapping = null;
+                Mapping childMapping = null;
                 foreach (var mapping in mappings)
                 {
                     // Offset = TargetRest⁻¹ × the avatar's bind rotation. A native rotation equal
                     // to TargetRest therefore gives the avatar node exactly its bind world
                     // rotation.
                     mapping.Offset = QMul(QInverse(mapping.TargetRest), data.Nodes[mapping.Node].WorldRotation);
-                    if (Segments.TryGetValue(mapping.Human, out int childHuman) && mainMappings.TryGetValue(childHuman, out displayedMapping))
+                    if (Segments.TryGetValue(mapping.Human, out int childHuman) && mainMappings.TryGetValue(childHuman, out childMapping))
                     {
-                        mapping.ChildTarget = displayedMapping.Target;
+                        mapping.ChildTarget = childMapping.Target;
                         // Direction is the bind vector to the child node in this node's own bind
                         // frame. Turning it by the live rotation predicts where the avatar's child
                         // sits.
-                        mapping.Direction = QRotate(QInverse(data.Nodes[mapping.Node].WorldRotation), Difference(data.Nodes[displayedMapping.Node].WorldPosition, data.Nodes[mapping.Node].WorldPosition));
+                        mapping.Direction = QRotate(QInverse(data.Nodes[mapping.Node].WorldRotation), Difference(data.Nodes[childMapping.Node].WorldPosition, data.Nodes[mapping.Node].WorldPosition));
                     }
                 }
                 var posesById = new Dictionary<int, TargetPose>();
@@ -527,7 +527,7 @@ namespace LocalSuteraSwap
                     {
                         // bindMap takes part-transform space into the host's local space, so the
                         // baked mesh can render from the host's own transform.
-                        SkinnedMeshRenderer smr = host; Mesh bindMesh = UnityEngine.Object.Instantiate(mesh); Matrix4x4 bindMap = host.transform.worldToLocalMatrix * nodes[part.Transform].localToWorldMatrix;
+                        Mesh bindMesh = UnityEngine.Object.Instantiate(mesh); Matrix4x4 bindMap = host.transform.worldToLocalMatrix * nodes[part.Transform].localToWorldMatrix;
                         // Normals go through the transpose of the inverse of bindMap, which keeps
                         // them perpendicular to their surfaces under non-uniform scale.
                         Vector3[] meshVertices = bindMesh.vertices.ToArray(), meshNormals = bindMesh.normals.ToArray(); Matrix4x4 hostToRoot = bindMap.inverse, normalToRoot = hostToRoot.transpose;
@@ -539,19 +539,19 @@ namespace LocalSuteraSwap
                         bindMesh.vertices = meshVertices; bindMesh.normals = meshNormals; bindMesh.bindposes = mesh.bindposes.ToArray().Select(p => p * hostToRoot).ToArray();
                         bindMesh.RecalculateBounds();
                         ownMeshes.Add(bindMesh);
-                        smr.sharedMesh = bindMesh;
+                        host.sharedMesh = bindMesh;
                         // Bone order must match the indices the built mesh's weights use; first
                         // person uses the FPS bone list.
-                        smr.bones = (arms ? part.FPSBones : part.Bones).Select(i => nodes[i]).ToArray(); smr.rootBone = nodes[part.RootBone];
-                        smr.localBounds = part.Bounds; smr.localBounds = bindMesh.bounds;
+                        host.bones = (arms ? part.FPSBones : part.Bones).Select(i => nodes[i]).ToArray(); host.rootBone = nodes[part.RootBone];
+                        host.localBounds = part.Bounds; host.localBounds = bindMesh.bounds;
                         // First-person skins update offscreen and drop motion vectors.
-                        smr.updateWhenOffscreen = Arms;
-                        if (Arms) smr.skinnedMotionVectors = false;
-                        renderer = smr;
+                        host.updateWhenOffscreen = Arms;
+                        if (Arms) host.skinnedMotionVectors = false;
+                        renderer = host;
                         if (!arms && data.SheenShader != null)
                         {
-                            AddSheen(part, smr, bindMesh, meshVertices, meshNormals, "B-QS-WF-PSYL-Sutera-liltoon", data.StockingMatcap, 0.075f);
-                            AddSheen(part, smr, bindMesh, meshVertices, meshNormals, "Gimmick Gem", data.CrystalMatcap, 0.865f);
+                            AddSheen(part, host, bindMesh, meshVertices, meshNormals, "B-QS-WF-PSYL-Sutera-liltoon", data.StockingMatcap, 0.075f);
+                            AddSheen(part, host, bindMesh, meshVertices, meshNormals, "Gimmick Gem", data.CrystalMatcap, 0.865f);
                         }
                     }
                     else
@@ -859,11 +859,11 @@ namespace LocalSuteraSwap
             // (13, 15, 17 left; 14, 16, 18 right). A side missing any of them is left alone.
             for (int human = (int)HumanBodyBones.LeftUpperArm; human <= (int)HumanBodyBones.RightUpperArm; human++)
             {
-                Mapping worldArm, worldForearm, worldHand;
-                if (!mainMappings.TryGetValue(human, out worldArm)
-                    || !mainMappings.TryGetValue(human + 2, out worldForearm)
-                    || !mainMappings.TryGetValue(human + 4, out worldHand)) continue;
-                Transform arm = nodes[worldArm.Node], forearm = nodes[worldForearm.Node], hand = nodes[worldHand.Node];
+                Mapping armMapping, forearmMapping, handMapping;
+                if (!mainMappings.TryGetValue(human, out armMapping)
+                    || !mainMappings.TryGetValue(human + 2, out forearmMapping)
+                    || !mainMappings.TryGetValue(human + 4, out handMapping)) continue;
+                Transform arm = nodes[armMapping.Node], forearm = nodes[forearmMapping.Node], hand = nodes[handMapping.Node];
                 // Joint positions are taken in root space, after this frame's mapped pose has been
                 // written.
                 Vector3 shoulder = rootTransform.InverseTransformPoint(arm.position);
@@ -872,25 +872,25 @@ namespace LocalSuteraSwap
                 float upper = Vector3.Distance(shoulder, elbow), lower = Vector3.Distance(elbow, wrist);
                 if (upper < 0.001f || lower < 0.001f) continue;
                 // The side comes from the sign of the upper arm's bind x.
-                float side = data.Nodes[worldArm.Node].WorldPosition.x >= 0f ? 1f : -1f;
+                float side = data.Nodes[armMapping.Node].WorldPosition.x >= 0f ? 1f : -1f;
                 System.Numerics.Vector3 newElbow, newWrist;
                 ArmRetargeting.ClearTorso(Managed(shoulder), Managed(elbow - shoulder), Managed(wrist - elbow), upper, lower, side, out newElbow, out newWrist);
-                Vector3 bindUpper = data.Nodes[worldForearm.Node].WorldPosition - data.Nodes[worldArm.Node].WorldPosition;
-                Vector3 bindLower = data.Nodes[worldHand.Node].WorldPosition - data.Nodes[worldForearm.Node].WorldPosition;
-                System.Numerics.Quaternion arm0 = ArmRetargeting.FromBind(Managed(data.Nodes[worldArm.Node].WorldRotation), Managed(bindUpper), newElbow - Managed(shoulder));
-                System.Numerics.Quaternion forearm0 = ArmRetargeting.FromBind(Managed(data.Nodes[worldForearm.Node].WorldRotation), Managed(bindLower), newWrist - newElbow);
-                Vector3 palm = PalmDirection(worldHand.Node, bindLower);
+                Vector3 bindUpper = data.Nodes[forearmMapping.Node].WorldPosition - data.Nodes[armMapping.Node].WorldPosition;
+                Vector3 bindLower = data.Nodes[handMapping.Node].WorldPosition - data.Nodes[forearmMapping.Node].WorldPosition;
+                System.Numerics.Quaternion arm0 = ArmRetargeting.FromBind(Managed(data.Nodes[armMapping.Node].WorldRotation), Managed(bindUpper), newElbow - Managed(shoulder));
+                System.Numerics.Quaternion forearm0 = ArmRetargeting.FromBind(Managed(data.Nodes[forearmMapping.Node].WorldRotation), Managed(bindLower), newWrist - newElbow);
+                Vector3 palm = PalmDirection(handMapping.Node, bindLower);
                 // The hand is rebuilt from the palm estimate, with bindLower as fallback, aimed
                 // along the new forearm.
-                System.Numerics.Quaternion hand0 = ArmRetargeting.FromBind(Managed(data.Nodes[worldHand.Node].WorldRotation), Managed(palm), newWrist - newElbow);
+                System.Numerics.Quaternion hand0 = ArmRetargeting.FromBind(Managed(data.Nodes[handMapping.Node].WorldRotation), Managed(palm), newWrist - newElbow);
                 // Results are root-relative; they are turned into world rotations and handed to
                 // the core.
                 arm.rotation = QMul(rootTransform.rotation, Q(arm0.X, arm0.Y, arm0.Z, arm0.W));
                 forearm.rotation = QMul(rootTransform.rotation, Q(forearm0.X, forearm0.Y, forearm0.Z, forearm0.W));
                 hand.rotation = QMul(rootTransform.rotation, Q(hand0.X, hand0.Y, hand0.Z, hand0.W));
-                spring.SetMappedRotation(worldArm.Node, Managed(QMul(QInverse(rootTransform.rotation), arm.rotation)));
-                spring.SetMappedRotation(worldForearm.Node, Managed(QMul(QInverse(rootTransform.rotation), forearm.rotation)));
-                spring.SetMappedRotation(worldHand.Node, Managed(QMul(QInverse(rootTransform.rotation), hand.rotation)));
+                spring.SetMappedRotation(armMapping.Node, Managed(QMul(QInverse(rootTransform.rotation), arm.rotation)));
+                spring.SetMappedRotation(forearmMapping.Node, Managed(QMul(QInverse(rootTransform.rotation), forearm.rotation)));
+                spring.SetMappedRotation(handMapping.Node, Managed(QMul(QInverse(rootTransform.rotation), hand.rotation)));
             }
         }
         // Shoulders, arms and hands follow the chest from their bind rotations.
@@ -996,11 +996,11 @@ namespace LocalSuteraSwap
             {
                 // The lobby and the expedition use different light limits.
                 bool lobby = !Arms && Owner == null;
-                foreach (var floatImport in new[] {
+                foreach (var toonFloat in new[] {
                     Tuple.Create("_UseShadow", 1f), Tuple.Create("_ShadowBorder", 0.48f), Tuple.Create("_ShadowBlur", 0.15f),
                     Tuple.Create("_LightMinLimit", lobby ? 0.6f : 0.04f), Tuple.Create("_LightMaxLimit", lobby ? 1f : 0.7f),
                     Tuple.Create("_UseEmission", 0f), Tuple.Create("_UseEmission2nd", 0f), Tuple.Create("_AsUnlit", 0f) })
-                    if (m.HasProperty(floatImport.Item1)) m.SetFloat(floatImport.Item1, floatImport.Item2);
+                    if (m.HasProperty(toonFloat.Item1)) m.SetFloat(toonFloat.Item1, toonFloat.Item2);
                 if (m.HasProperty("_ShadowColor")) m.SetColor("_ShadowColor", new Color(0.76f, 0.68f, 0.83f, 1f));
             }
             string[] textureNames = Enumerable.Range(0, target.GetPropertyCount())
@@ -1136,13 +1136,13 @@ namespace LocalSuteraSwap
         }
 
 
-        static string Normal(string s) { return new string(s.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray()); }
+        static string NormalizeName(string s) { return new string(s.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray()); }
         static Transform FindBone(Transform[] all, HumanBodyBones human, string source)
         {
             // Names are compared in lower case with only letters and digits. "Left_UpperArm"
             // becomes "leftupperarm", which equals HumanBodyBones.LeftUpperArm.
-            string name = Normal(human.ToString()), src = Normal(source);
-            Transform exact = all.FirstOrDefault(t => Normal(t.name) == name || Normal(t.name) == src);
+            string name = NormalizeName(human.ToString()), src = NormalizeName(source);
+            Transform exact = all.FirstOrDefault(t => NormalizeName(t.name) == name || NormalizeName(t.name) == src);
             if (exact != null) return exact;
             var aliases = new Dictionary<HumanBodyBones, string[]> {
                 { HumanBodyBones.Hips, new[] { "hips", "hip", "pelvis" } }, { HumanBodyBones.Spine, new[] { "spine", "spine1" } },
@@ -1169,14 +1169,14 @@ namespace LocalSuteraSwap
                 // "leftindex1", and LeftLittleDistal for one ending in "leftpinky3".
                 string stage = htext.Contains("Proximal") ? "1" : htext.Contains("Intermediate") ? "2" : "3";
                 string baseName = htext.Replace("Proximal", "").Replace("Intermediate", "").Replace("Distal", "").Replace("Little", "Pinky");
-                Transform finger = all.FirstOrDefault(t => Normal(t.name).EndsWith(Normal(baseName + stage), StringComparison.Ordinal));
+                Transform finger = all.FirstOrDefault(t => NormalizeName(t.name).EndsWith(NormalizeName(baseName + stage), StringComparison.Ordinal));
                 if (finger != null) return finger;
             }
             string[] candidates = null;
             if (!aliases.TryGetValue(human, out candidates)) return null;
             // Aliases match as suffixes, so "Armature_LeftArm" still matches. The first transform
             // in array order wins.
-            return all.FirstOrDefault(t => candidates.Any(c => Normal(t.name).EndsWith(c, StringComparison.Ordinal)));
+            return all.FirstOrDefault(t => candidates.Any(c => NormalizeName(t.name).EndsWith(c, StringComparison.Ordinal)));
         }
         // The scene-wide FPSRenderer search is refreshed at most once per second.
         static IEnumerable<FPSRenderer> CachedFPS()
@@ -1228,7 +1228,7 @@ namespace LocalSuteraSwap
                 + " unity_pose_deviation_metres=" + maximumDeviation + " bone=" + farthestNode);
             // Report light-probe usage, scene probe count, and interpolated SH.
             int lightProbeCount = 0;
-            try { LightProbes scenes = LightmapSettings.lightProbes; if (scenes != null) lightProbeCount = scenes.count; }
+            try { LightProbes probes = LightmapSettings.lightProbes; if (probes != null) lightProbeCount = probes.count; }
             catch (Exception ex) { Plugin.Logger.LogWarning("Light probe count unavailable: " + ex.Message); }
             Vector3 lightingPosition = Owner == null ? host.bounds.center : lightingAnchor.position;
             UnityEngine.Rendering.SphericalHarmonicsL2 ambient = new UnityEngine.Rendering.SphericalHarmonicsL2();
@@ -1236,8 +1236,7 @@ namespace LocalSuteraSwap
             Plugin.Logger.LogInfo("SUTERA_LIGHTING_DIAGNOSTIC light_probe_mode=" + host.lightProbeUsage + " scene_probe_count=" + lightProbeCount
                 + " ambient_mode=" + RenderSettings.ambientMode + " ambient_intensity=" + RenderSettings.ambientIntensity
                 + " interpolated_SH_l0=" + Vec(ambient.shr0, ambient.shg0, ambient.shb0) + " emission_ratio=" + Plugin.LilToonEmissionRatio.Value);
-            var motion = Plugin.Logger;
-            motion.LogInfo("SUTERA_MOTION_DIAGNOSTIC enabled=" + Plugin.SecondaryMotion.Value + " strength=" + Plugin.MotionStrength.Value
+            Plugin.Logger.LogInfo("SUTERA_MOTION_DIAGNOSTIC enabled=" + Plugin.SecondaryMotion.Value + " strength=" + Plugin.MotionStrength.Value
                 + " joints=" + spring.Count + " probes=" + spring.ProbeCount
                 + " skirt_proxy_penetration=" + spring.MeasureClothPenetration()
                 + " sleeve_hand_penetration=" + spring.MeasureSleevePenetration()
