@@ -167,11 +167,8 @@ internal static class Compatibility
 
     private static void ReleaseOther(ulong lookup)
     {
-        var driverType = manukaDriver;
-        var def = driverType?.GetField(
-            "Instance",
-            BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-        var driver = def?.GetValue(null);
+        var instanceField = manukaDriver?.GetField("Instance", Static);
+        var driver = instanceField?.GetValue(null);
         if (driver == null)
         {
             return;
