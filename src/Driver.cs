@@ -285,7 +285,7 @@ public sealed class Driver(System.IntPtr p) : MonoBehaviour(p)
                 {
                     continue;
                 }
-                var first = player.RigSwitch != null && player.RigSwitch.m_data != null
+                var bodyRoot = player.RigSwitch != null && player.RigSwitch.m_data != null
                     ? player.RigSwitch.m_data.m_rootObject
                     : player.PlayerSyncModel ? player.PlayerSyncModel.gameObject : null;
                 var outfit = SuteraOutfit.OutfitOf(player.Owner);
@@ -294,7 +294,7 @@ public sealed class Driver(System.IntPtr p) : MonoBehaviour(p)
                 {
                     continue;
                 }
-                Attach(player, player.AnimatorBody, false, first, player.Owner, outfit);
+                Attach(player, player.AnimatorBody, false, bodyRoot, player.Owner, outfit);
                 // Arms follow only the local player, and only when both the global and the
                 // per-outfit first-person settings allow it.
                 if (gameplayView && player.IsLocallyOwned && Plugin.FirstPerson.Value &&
