@@ -60,7 +60,7 @@ internal sealed class SpringMotion
     private const float ClothClearance=.09f;
     private const float MaxContactOpening=1.45f;
     private int handGuardCount;
-    private readonly SpringMotion.Definition[] definition;
+    private readonly Definition[] definition;
     private readonly bool[] active;
     private readonly bool[] mapped;
     private readonly Quaternion[] mappedRotations;
@@ -459,8 +459,8 @@ internal sealed class SpringMotion
                     if(speed>1e-7f)joint.Swing=Quaternion.Normalize(joint.Swing*Quaternion.CreateFromAxisAngle(joint.AngularVelocity/speed,speed*motionDt));
                     // Swing is capped at twice the joint's cone limit, e.g. 52° for hair with a
                     // 26° limit. Reaching the cap also zeroes the angular velocity.
-                    float maxAngle=2f*MathF.Acos(Math.Clamp(joint.CosLimit,0,1));float length2=Angle(Quaternion.Identity,joint.Swing);
-                    if(length2>maxAngle){joint.Swing=Quaternion.Slerp(Quaternion.Identity,joint.Swing,maxAngle/length2);joint.AngularVelocity=Vector3.Zero;}
+                    float maxAngle=2f*MathF.Acos(Math.Clamp(joint.CosLimit,0,1));float swingAngle=Angle(Quaternion.Identity,joint.Swing);
+                    if(swingAngle>maxAngle){joint.Swing=Quaternion.Slerp(Quaternion.Identity,joint.Swing,maxAngle/swingAngle);joint.AngularVelocity=Vector3.Zero;}
                 }
                 rotation=Quaternion.Normalize(rotation*joint.Swing);
             }
