@@ -131,13 +131,13 @@ namespace LocalSuteraSwap
             // root's up axis.
             if (prefab != null && prefab.isHuman)
             {
-                Transform animatedHips = prefab.GetBoneTransform(HumanBodyBones.Hips),
-                    animatedFoot = prefab.GetBoneTransform(HumanBodyBones.LeftFoot);
-                if (animatedHips != null && animatedFoot != null)
+                Transform prefabHips = prefab.GetBoneTransform(HumanBodyBones.Hips),
+                    prefabFoot = prefab.GetBoneTransform(HumanBodyBones.LeftFoot);
+                if (prefabHips != null && prefabFoot != null)
                 {
                     Transform prefabTransform = prefab.transform;
-                    float height = Mathf.Abs(prefabTransform.InverseTransformPoint(animatedHips.position).y
-                        - prefabTransform.InverseTransformPoint(animatedFoot.position).y);
+                    float height = Mathf.Abs(prefabTransform.InverseTransformPoint(prefabHips.position).y
+                        - prefabTransform.InverseTransformPoint(prefabFoot.position).y);
                     // Heights of 0.01 or less fall through to the live skeleton.
                     if (float.IsFinite(height) && height > 0.01f) return height;
                 }
@@ -1231,8 +1231,7 @@ namespace LocalSuteraSwap
             try { LightProbes probes = LightmapSettings.lightProbes; if (probes != null) lightProbeCount = probes.count; }
             catch (Exception ex) { Plugin.Logger.LogWarning("Light probe count unavailable: " + ex.Message); }
             Vector3 lightingPosition = Owner == null ? host.bounds.center : lightingAnchor.position;
-            UnityEngine.Rendering.SphericalHarmonicsL2 ambient = new UnityEngine.Rendering.SphericalHarmonicsL2();
-            LightProbes.GetInterpolatedProbe(lightingPosition, host, out ambient);
+            LightProbes.GetInterpolatedProbe(lightingPosition, host, out UnityEngine.Rendering.SphericalHarmonicsL2 ambient);
             Plugin.Logger.LogInfo("SUTERA_LIGHTING_DIAGNOSTIC light_probe_mode=" + host.lightProbeUsage + " scene_probe_count=" + lightProbeCount
                 + " ambient_mode=" + RenderSettings.ambientMode + " ambient_intensity=" + RenderSettings.ambientIntensity
                 + " interpolated_SH_l0=" + Vec(ambient.shr0, ambient.shg0, ambient.shb0) + " emission_ratio=" + Plugin.LilToonEmissionRatio.Value);
