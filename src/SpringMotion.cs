@@ -153,8 +153,8 @@ internal sealed class SpringMotion
                 damping=frontHair?24:group switch{1=>18,2=>25,_=>21};
             // Walks to the first node of this group's chain, so every joint in a chain shares one
             // phase.
-            int tail=node;while(source[tail].Parent>=0&&Group(source[source[tail].Parent].Name)==group)tail=source[tail].Parent;
-            Joint joint=new(){Node=node,Group=group,Tip=tip,Phase=tail*.37f,Stiffness=stiffness,Damping=damping,CosLimit=MathF.Cos(limit*MathF.PI/180),SinLimit=MathF.Sin(limit*MathF.PI/180)};
+            int chainStart=node;while(source[chainStart].Parent>=0&&Group(source[source[chainStart].Parent].Name)==group)chainStart=source[chainStart].Parent;
+            Joint joint=new(){Node=node,Group=group,Tip=tip,Phase=chainStart*.37f,Stiffness=stiffness,Damping=damping,CosLimit=MathF.Cos(limit*MathF.PI/180),SinLimit=MathF.Sin(limit*MathF.PI/180)};
             jointByNode[node]=joint;result.Add(joint);
             switch(group){case 1:HairCount++;break;case 2:SkirtCount++;break;case 3:SleeveCount++;break;default:RibbonCount++;break;}
         }
